@@ -280,4 +280,91 @@ namespace PELDEBEX.ServerCluster.Message
 
         public void Stop() { }
     }
+
+    /// <summary>
+    /// Moves failed-to-client messages into the normal queue when it has none waiting.
+    /// </summary>
+    public class MessageManage
+    {
+        private static readonly ILogger _log = AppLogger.CreateLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
+        private static long _normalMessageNum;
+
+        public static long NormalMessageNum { get { return Interlocked.Read(ref _normalMessageNum); } }
+
+        public static void IncrementNormalMessageNum() { Interlocked.Increment(ref _normalMessageNum); }
+
+        public static void DecrementNormalMessageNum() { Interlocked.Decrement(ref _normalMessageNum); }
+
+        // Never returns.
+        public MessageManage(IMessageQueueFactory messageQueueFactory, string normalQueueName, string failedQueueName)
+        {
+            IMessageQueue normalQueue = messageQueueFactory.SafeCreate(normalQueueName);
+            IMessageQueue failedQueue = messageQueueFactory.SafeCreate(failedQueueName);
+            ((IXmlMessageFormatter)failedQueue.Formatter).TargetTypes = new[] { typeof(MessageEventArgs) };
+            while (true)
+            {
+                try
+                {
+                    IMessage message = failedQueue.EndReceive(failedQueue.BeginReceive());
+                    while (NormalMessageNum > 0) Thread.Sleep(100);
+                    normalQueue.Send(message.Body, "FailedToClientMessage");
+                    IncrementNormalMessageNum();
+                }
+                catch (Exception ex)
+                {
+                    _log.LogError(ex, "MessageManage error.");
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Hands queued messages to the application server, or else to the failed-to-app queue.
+    /// </summary>
+    public class ProcessMessage
+    {
+        private static readonly ILogger _log = AppLogger.CreateLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
+        private static IMessageQueueFactory _messageQueueFactory;
+
+        private readonly ServerLogName _logName;
+        private readonly IMessageProxy _appServerMessage;
+        private readonly IMessageQueue _queue;
+
+        public ProcessMessage(IMessageQueueFactory messageQueueFactory, string queueName, ServerLogName logName, ServerType serverType, IMessageProxy firstMessageProxy, IMessageProxy secondMessageProxy, IMessageProxy appServerMessage)
+        {
+            _messageQueueFactory = messageQueueFactory;
+            _logName = logName;
+            _appServerMessage = appServerMessage;
+            _queue = messageQueueFactory.SafeCreate(queueName);
+            ((IXmlMessageFormatter)_queue.Formatter).TargetTypes = new[] { typeof(MessageEventArgs) };
+            _queue.ReceiveCompleted += ReceiveCompletedHandler;
+            _queue.BeginReceive();
+        }
+
+        public static void SendMessage(string queueName, string label, object message)
+        {
+            IMessageQueue messageQueue = _messageQueueFactory.SafeCreate(queueName);
+            messageQueue.Send(message, label);
+            messageQueue.Close();
+        }
+
+        private void ReceiveCompletedHandler(object o, IReceiveCompletedEventArgs e)
+        {
+            MessageEventArgs message = null;
+            try
+            {
+                message = (MessageEventArgs)_queue.EndReceive(e.AsyncResult).Body;
+                _appServerMessage.SendMessage(message);
+            }
+            catch (Exception ex)
+            {
+                _log.LogError(ex, "{LogName}: SendMessage to App Error.", _logName);
+                if (message != null) SendMessage(Constants.FailedToAppMsmqName, "FailedToApp", message);
+            }
+            finally
+            {
+                _queue.BeginReceive();
+            }
+        }
+    }
 }

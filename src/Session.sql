@@ -1,0 +1,1 @@
+CREATE TABLE Session (SessionId TEXT PRIMARY KEY, UserId TEXT NOT NULL);
