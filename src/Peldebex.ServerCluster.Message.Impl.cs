@@ -169,8 +169,14 @@ namespace PELDEBEX.ServerCluster.Message
             // A queue is fetched, used and closed for every send, so no connection is held between
             // messages.
             IMessageQueue messageQueue = _messageQueueFactory.Get(_Address);
-            messageQueue.Send(message);
-            messageQueue.Close();
+            try
+            {
+                messageQueue.Send(message);
+            }
+            finally
+            {
+                messageQueue.Close();
+            }
         }
     }
 
@@ -318,9 +324,6 @@ namespace PELDEBEX.ServerCluster.Message
         }
     }
 
-    /// <summary>
-    /// Hands queued messages to the application server, or else to the failed-to-app queue.
-    /// </summary>
     public class ProcessMessage
     {
         private static readonly ILogger _log = AppLogger.CreateLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
@@ -344,8 +347,14 @@ namespace PELDEBEX.ServerCluster.Message
         public static void SendMessage(string queueName, string label, object message)
         {
             IMessageQueue messageQueue = _messageQueueFactory.SafeCreate(queueName);
-            messageQueue.Send(message, label);
-            messageQueue.Close();
+            try
+            {
+                messageQueue.Send(message, label);
+            }
+            finally
+            {
+                messageQueue.Close();
+            }
         }
 
         private void ReceiveCompletedHandler(object o, IReceiveCompletedEventArgs e)
