@@ -146,7 +146,7 @@ namespace PELDEBEX.ServerCluster.Message
         /// The address is static, so each new gateway overwrites it for every instance, using the
         /// host and queue name in effect at that moment.
         /// </summary>
-        private static string _Address;
+        private static string _address;
 
         public MessageGateway(IMessageQueueFactory messageQueueFactory)
         {
@@ -154,9 +154,9 @@ namespace PELDEBEX.ServerCluster.Message
 
             string serverHost = Constants.AppServerHost;
             string queueName = ConfigurationManager.AppSettings["InternalTcpQueueName"];
-            _Address = $"queue://{serverHost}/private$/{queueName}";
+            _address = $"queue://{serverHost}/private$/{queueName}";
 
-            _log.LogInformation("Peldebex.MessageService.MessageGateway, Address={Address}", _Address);
+            _log.LogInformation("Peldebex.MessageService.MessageGateway, Address={Address}", _address);
         }
 
         /// <summary>
@@ -164,11 +164,11 @@ namespace PELDEBEX.ServerCluster.Message
         /// </summary>
         public void SendMessageToClientViaAppServer(object message)
         {
-            _log.LogInformation("SendMessageToClientViaAppServer To: {Address}", _Address);
+            _log.LogInformation("SendMessageToClientViaAppServer To: {Address}", _address);
 
             // A queue is fetched, used and closed for every send, so no connection is held between
             // messages.
-            IMessageQueue messageQueue = _messageQueueFactory.Get(_Address);
+            IMessageQueue messageQueue = _messageQueueFactory.Get(_address);
             try
             {
                 messageQueue.Send(message);
