@@ -152,9 +152,8 @@ namespace PELDEBEX.ServerCluster.Message
         {
             _messageQueueFactory = messageQueueFactory;
 
-            string serverHost = Constants.AppServerHost;
             string queueName = ConfigurationManager.AppSettings["InternalTcpQueueName"];
-            _address = $"queue://{serverHost}/private$/{queueName}";
+            _address = $"queue://{Constants.AppServerHost}/private$/{queueName}";
 
             _log.LogInformation("Peldebex.MessageService.MessageGateway, Address={Address}", _address);
         }
@@ -210,8 +209,7 @@ namespace PELDEBEX.ServerCluster.Message
 
         public void SendMessage(MessageEventArgs message)
         {
-            string msgLabel = "SendMessage";
-            _queue.Send(message, msgLabel);
+            _queue.Send(message, "SendMessage");
             // The counter is incremented only after Send succeeds, keeping it in step with the
             // decrement in AppMessage.SendMessage.
             MessageManage.IncrementNormalMessageNum();
@@ -221,8 +219,7 @@ namespace PELDEBEX.ServerCluster.Message
 
         public void SendFailedClientMessage(MessageEventArgs message)
         {
-            const string label = "SendFailedClientMessage";
-            ProcessMessage.SendMessage(Constants.FailedToClientMsmqName, label, message);
+            ProcessMessage.SendMessage(Constants.FailedToClientMsmqName, "SendFailedClientMessage", message);
         }
 
         /// <summary>
@@ -253,8 +250,7 @@ namespace PELDEBEX.ServerCluster.Message
             }
             catch (Exception ex)
             {
-                string msgLabel = "InternalMessageService ReceiveCompletedHandler Error.";
-                _log.LogError(ex, msgLabel);
+                _log.LogError(ex, "InternalMessageService ReceiveCompletedHandler Error.");
             }
             finally
             {
